@@ -1,0 +1,12 @@
+namespace Model {
+	/// <summary>
+	/// A crossing statement of a cross report, held in Cross_Report.Jh_Title_List.
+	/// </summary>
+	public class JH_TITLE {
+		public int ID { get; set; }
+		public string NAME { get; set; }
+		public int FROM_TABLEID { get; set; }
+		public int GROUP_FIELDID { get; set; }
+		public string GROUP_VALS { get; set; }
+	}
+}

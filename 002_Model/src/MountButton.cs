@@ -1,0 +1,15 @@
+namespace Model
+{
+    /// <summary>
+    /// A button bound to a function through RFUNNAME.
+    /// </summary>
+    public class MountButton
+    {
+        public int ID { get; set; }
+        public string RGZANMC { get; set; }
+        public string RMBYSXH { get; set; }
+        public string RMBWJMC { get; set; }
+        public string RMBID { get; set; }
+        public string RFUNNAME { get; set; }
+    }
+}

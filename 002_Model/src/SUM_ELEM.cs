@@ -1,0 +1,12 @@
+namespace Model {
+	/// <summary>
+	/// A summary element. PID links it to its parent element.
+	/// </summary>
+	public class SUM_ELEM {
+		public int ID { get; set; }
+		public int PID { get; set; }
+		public string NAME { get; set; }
+		public int TYPE { get; set; }
+		public int FIELDID { get; set; }
+	}
+}

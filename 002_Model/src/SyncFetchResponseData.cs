@@ -1,0 +1,7 @@
+namespace Model {
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class SyncFetchResponseData {
+    }
+}
