@@ -49,7 +49,7 @@ namespace Business
         {
             FileURL result = new FileURL();
             result.status = -1;
-            string fileBasePath = context.Server.MapPath("~\\Affix\\file");
+            string fileBasePath = context.Server.MapPath("~/Affix/file");
             if (!Directory.Exists(fileBasePath))
             {
                 Directory.CreateDirectory(fileBasePath);
@@ -238,7 +238,7 @@ namespace Business
             }
 
             fileNames = fileNames.OrderBy(p => p.Index).ToList();
-            string fileBasePath = HttpContext.Current.Server.MapPath("~\\");
+            string fileBasePath = HttpContext.Current.Server.MapPath("~/");
             string ext = Path.GetExtension(origname);//获取扩展名
             result.ext = ext;
             result.origname = origname;
@@ -300,7 +300,7 @@ namespace Business
         public void FileMerge(HttpContext context, List<PieceFile> files, string fullName)
         {
             if (files.Count <= 0) throw new Exception("文件列表为空");
-            var baseDir = context.Server.MapPath("~\\");
+            var baseDir = context.Server.MapPath("~/");
             foreach (var file in files)
             {
                 if (!File.Exists(GetPathInBase(baseDir, file.FileName)))
@@ -391,7 +391,7 @@ namespace Business
                 var er = _Qy_Dbcontext.Ot_Affix.Delete(idi);
                 if (er.Success)
                 {
-                    var fileUrl = System.Web.HttpContext.Current.Server.MapPath("~\\affix\\file\\" + ot_Affix.CURNAME);
+                    var fileUrl = System.Web.HttpContext.Current.Server.MapPath("~/affix/file/" + ot_Affix.CURNAME);
                     if (System.IO.File.Exists(fileUrl))
                     {
                         System.IO.File.Delete(fileUrl);
@@ -437,7 +437,7 @@ namespace Business
             {
                 var total = Convert.ToInt32(pieceTotal);
                 var index = Convert.ToInt32(pieceIndex);
-                var fileBasePath = context.Server.MapPath("~\\Affix\\file");
+                var fileBasePath = context.Server.MapPath("~/Affix/file");
                 if (!Directory.Exists(fileBasePath))
                 {
                     Directory.CreateDirectory(fileBasePath);

@@ -844,7 +844,7 @@ namespace Business
             }
             return result;
         }
-        private List<Rpt_reportelement> FetchReportElementList(int reportID, int structureType)
+        private List<Rpt_reportelement> FetchElements(int reportID, int structureType)
         {
             List<Rpt_reportelement> result
                 = new List<Rpt_reportelement>();
