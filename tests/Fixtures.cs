@@ -100,7 +100,7 @@ namespace Tests
                 + " CASE IFNULL(c.BIZSTATUS, 0) WHEN 0 THEN '草稿' WHEN 1 THEN '已提交' WHEN 2 THEN '审批中' WHEN 3 THEN '已完成' WHEN -1 THEN '已退回' END AS bizstatus_txt,"
                 + " c.NEXTSN, c.LATESTNODEMSG AS latestnodemsg, c.LATESTNODEMSG AS note, (SELECT n.SN FROM Fw_flownode n WHERE n.ID = c.FLOWNODEID) AS CURRFLOWNODESN,"
                 + " (SELECT n.ROLEIDS FROM Fw_flownode n WHERE n.FLOWID = c.FLOWID AND n.SN = c.NEXTSN) AS roleids"
-                + " FROM " + Code + " t LEFT JOIN Fw_flowcurrent c ON c.BIZID = t.ID");
+                + " FROM " + Code + " t LEFT JOIN Fw_flowcurrent c ON c.BIZID = t.ID AND c.FLOWID = " + id);
             return id;
         }
     }
