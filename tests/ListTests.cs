@@ -154,6 +154,27 @@ namespace Tests
         }
 
         [Fact]
+        public void AFlowListShowsWhatWaitsForTheUserWithItsOperation()
+        {
+            var table = BizTable.Create(new Field("NAME", 3));
+            long list = table.Report(2);
+            table.FieldNodes(list, "KBDZD", "NAME");
+            string user = WebTests.GrantedUser(list, 4, 5);
+            long userId = Convert.ToInt64(Site.Scalar("select ID from Org_user where LOGINNAME = @n", "n", user));
+            long flow = table.Flow(list, out string flowCode);
+            long node = Site.Insert("insert into Fw_flownode (FLOWID, SN, ROLEIDS) values (@f, 1, (select ROLEIDS from Org_user where ID = @u))", "f", flow, "u", userId);
+            table.Row(userId, "NAME", "own draft");
+            long waiting = table.Row(1, "NAME", "waiting");
+            table.Row(1, "NAME", "admin's draft");
+            Site.Insert("insert into Fw_flowcurrent (FLOWID, FLOWNODEID, BIZID, BIZSTATUS, NEXTSN) values (@f, @n, @b, 2, 1)", "f", flow, "n", node, "b", waiting);
+            JObject answer = Site.Get("/biz/Report/FetchDataList.ashx?RPTID=" + list, Site.Login(user, "pw")).Json();
+            Assert.True(answer["Obj3"].Value<bool>(), answer.ToString());
+            Assert.Equal(new[] { "own draft:1", "waiting:2" }, answer["Model"].Select(p => p["NAME"] + ":" + p["for_user_status"]).OrderBy(p => p));
+            answer = Site.Get("/biz/Report/FetchDataList.ashx?FLOW_STATUS=2&RPTID=" + list, Site.Login(user, "pw")).Json();
+            Assert.Equal(new[] { "waiting" }, answer["Model"].Select(p => p["NAME"].Value<string>()));
+        }
+
+        [Fact]
         public void ExportGivesTheListAsXlsx()
         {
             ISheet sheet = Sheet(Site.Get("/biz/Report/FetchDataList.ashx?EXPORT=true&RPTID=" + f.A + "&Q1=banana", f.Token));
