@@ -98,7 +98,7 @@ namespace Business
             string ext = Path.GetExtension(fileitem.FileName);//获取扩展名
             string timename = Path.GetFileNameWithoutExtension(fileitem.FileName) + "_" + DateTime.Now.ToString("yyyyMMddhhmmssffff");
             string newFileName = string.Format("{0}{1}", timename,ext);
-            string fullFilePath = string.Format("{0}\\{1}", fileBasePath, newFileName);
+            string fullFilePath = Path.Combine(fileBasePath, newFileName);
 
             fileitem.SaveAs(fullFilePath);
 
@@ -122,7 +122,7 @@ namespace Business
                         result.width = 350;
 
                         string timename_small = timename + "_th" + ext;
-                        string imagePath_small = string.Format("{0}\\{1}", fileBasePath, timename_small);
+                        string imagePath_small = Path.Combine(fileBasePath, timename_small);
 
                         string createResult = Futil.ImageHelper.CreateThumbnailImage(fullFilePath, imagePath_small, 350);
                         if (string.IsNullOrEmpty(createResult))
@@ -244,7 +244,7 @@ namespace Business
             result.origname = origname;
             string timename = Path.GetFileNameWithoutExtension(origname) + "_" + DateTime.Now.ToString("yyyyMMddhhmmssffff");
             string newFileName = string.Format("{0}{1}", timename, ext);
-            string fullFilePath = string.Format("{0}\\{1}", fileBasePath + "Affix\\file", newFileName);
+            string fullFilePath = Path.Combine(fileBasePath, "Affix", "file", newFileName);
             FileMerge(context, fileNames, fullFilePath);
 
             result.currname = newFileName;
@@ -260,7 +260,7 @@ namespace Business
                 if (result.width > 350)
                 {
                     string timename_small = timename + "_th" + ext;
-                    string imagePath_small = string.Format("{0}\\{1}", fileBasePath + "Affix\\file", timename_small);
+                    string imagePath_small = Path.Combine(fileBasePath, "Affix", "file", timename_small);
 
                     string createResult = Futil.ImageHelper.CreateThumbnailImage(fullFilePath, imagePath_small, 350);
                     if (string.IsNullOrEmpty(createResult))
