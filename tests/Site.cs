@@ -24,6 +24,19 @@ namespace Tests
         static int _Seq = Environment.TickCount & 0xFFFFF;
         static readonly Dictionary<string, string> Tokens = new Dictionary<string, string>();
 
+        /// <summary>
+        /// For calls into Business inside the test process: its fyydbconn (App.config, port 3307) follows DB_PORT
+        /// where the host lets the entry change.
+        /// </summary>
+        public static void InProcess()
+        {
+            var entry = System.Configuration.ConfigurationManager.ConnectionStrings["fyydbconn"];
+            if (!entry.IsReadOnly())
+            {
+                entry.ConnectionString = Db;
+            }
+        }
+
         /// <summary>A name no other test uses.</summary>
         public static string Unique(string prefix)
         {

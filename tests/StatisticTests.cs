@@ -183,12 +183,7 @@ namespace Tests
         [Fact]
         public void GETRootGivesTheAxisRootAboveANode()
         {
-            // fyydbconn comes from App.config (port 3307); follow DB_PORT where the host lets the entry change
-            ConnectionStringSettings conn = ConfigurationManager.ConnectionStrings["fyydbconn"];
-            if (!conn.IsReadOnly())
-            {
-                conn.ConnectionString = Site.Db;
-            }
+            Site.InProcess();
             var biz = new Business.ReportBIZ();
             Assert.Equal(f.C.X, biz.GETRoot((int)f.C.Count).ID);
             Assert.Equal(f.C.X, biz.GETRoot((int)f.C.X).ID);
@@ -201,8 +196,6 @@ namespace Tests
         public void AQuickQueryKeepsRecordsWhoseParentWaitsForTheUser()
         {
             var parent = BizTable.Create(new Field("NAME", 3));
-            // Fw_flowcurrent joins the flow views by BIZID alone: parent IDs no other table has
-            Site.Insert("alter table " + parent.Code + " AUTO_INCREMENT = " + (1000000000 + parent.ID * 10));
             string flowCode;
             long flow = parent.Flow(parent.Report(2), out flowCode);
             BizTable child = Cross.Table(f.Dic, new Field("PID", 1, fTableId: parent.ID));
