@@ -108,7 +108,7 @@ case "$1" in
     build
     start_db
     start_site
-    dotnet test tests/Tests.csproj -nologo
+    dotnet test tests/Tests.csproj -nologo --no-build
     ;;
   *)
     echo "usage: ./run.sh start|test" >&2
