@@ -292,8 +292,7 @@ BEGIN
   IF p_adduserid = p_userid AND p_bizstatus <= 0 THEN
     RETURN 1;
   END IF;
-  IF p_bizstatus > 0 AND EXISTS (SELECT 1 FROM Fw_flownode n WHERE n.FLOWID = p_flowid AND n.SN = p_nextsn
-      AND CONCAT(',', n.ROLEIDS, ',') REGEXP CONCAT(',(', REPLACE(p_roleids, ',', '|'), '),')) THEN
+  IF IS_VIEWABLE(p_userid, p_roleids, p_adduserid, p_flowid, p_nextsn, p_bizstatus) = 2 THEN
     RETURN 2;
   END IF;
   RETURN 0;

@@ -109,21 +109,16 @@ namespace Fdb
         }
 
         /// <summary>
-        /// Writes every non-key property (null included) to the row with the model's key.
+        /// Writes every property (null included) to the row with the model's key.
         /// </summary>
         public ExecuteResult Update(T model)
         {
             NHashtable values = new NHashtable();
-            List<string> sets = new List<string>();
             foreach (PropertyInfo p in Columns)
             {
                 values.Add(p.Name, p.GetValue(model, null));
-                if (p != Key)
-                {
-                    sets.Add("`" + p.Name + "`=@" + p.Name);
-                }
             }
-            ExecuteResult result = ExecuteSQLWithResult("update `" + Table + "` set " + string.Join(",", sets) + " where `" + Key.Name + "`=@" + Key.Name, values);
+            ExecuteResult result = Update("`" + Table + "`", values, " where `" + Key.Name + "`=@" + Key.Name);
             result.ID = Convert.ToInt64(Key.GetValue(model, null));
             return result;
         }

@@ -70,17 +70,11 @@ namespace Futil
             PdfDocument doc = new PdfDocument();
             XFont font = new XFont(FileFontResolver.Family, FontSize);
             double lineHeight = FontSize * 1.5;
-            PdfPage page = null;
-            XGraphics gfx = null;
-            double y = 0;
-            foreach (string line in HtmlText.Lines(html).DefaultIfEmpty(string.Empty))
+            PdfPage page = doc.AddPage();
+            XGraphics gfx = XGraphics.FromPdfPage(page);
+            double y = Margin;
+            foreach (string line in HtmlText.Lines(html))
             {
-                if (gfx == null)
-                {
-                    page = doc.AddPage();
-                    gfx = XGraphics.FromPdfPage(page);
-                    y = Margin;
-                }
                 foreach (string part in Wrap(gfx, font, line, page.Width.Point - 2 * Margin))
                 {
                     if (y + lineHeight > page.Height.Point - Margin)

@@ -106,7 +106,7 @@ namespace Futil
         /// </summary>
         public int DataTableToExcel(DataTable data, string sheetName, bool isColumnWritten)
         {
-            return Write(data, sheetName, null, isColumnWritten);
+            return DataTableToExcel(data, sheetName, null, isColumnWritten);
         }
 
         /// <summary>
@@ -115,11 +115,6 @@ namespace Futil
         /// in the second; a plain cell spans both header rows when there is a second one.
         /// </summary>
         public int DataTableToExcel(DataTable data, string sheetName, string title, bool isColumnWritten)
-        {
-            return Write(data, sheetName, title, isColumnWritten);
-        }
-
-        private int Write(DataTable data, string sheetName, string title, bool isColumnWritten)
         {
             try
             {
@@ -138,9 +133,7 @@ namespace Futil
                     IRow head = sheet.CreateRow(rowIndex++);
                     for (int c = 0; c < data.Columns.Count; c++)
                     {
-                        ICell cell = head.CreateCell(c);
-                        cell.SetCellValue(data.Columns[c].ColumnName);
-                        cell.CellStyle = headStyle;
+                        SetText(head, c, data.Columns[c].ColumnName, headStyle);
                     }
                 }
                 foreach (DataRow dataRow in data.Rows)
