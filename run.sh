@@ -52,6 +52,7 @@ start_site() {
   echo $! >"$RUN/fastcgi.pid"
   mkdir -p "$RUN/nginx"
   cat >"$RUN/nginx.conf" <<CONF
+user $(id -un) $(id -gn);
 pid $RUN/nginx.pid;
 error_log $RUN/nginx.err;
 events {}

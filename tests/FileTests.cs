@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Attachments (issue 7) through the running site: uploads, signed links, pieces, deletion, exports.</summary>
+    /// <summary>Attachments through the running site: uploads, signed links, pieces, deletion, exports.</summary>
     public class FileTests
     {
         static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);

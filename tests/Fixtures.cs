@@ -21,7 +21,7 @@ namespace Tests
         }
     }
 
-    /// <summary>A business table (Tbl_table, its Tbl_field rows and the table itself), made by SQL as design.md section 5 says.</summary>
+    /// <summary>A business table (Tbl_table, its Tbl_field rows and the table itself), made by SQL.</summary>
     public class BizTable
     {
         public long ID;

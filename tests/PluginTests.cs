@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Plug-ins, application pages and CORS preflight (issue 8), through the running site.</summary>
+    /// <summary>Plug-ins, application pages and CORS preflight, through the running site.</summary>
     public class PluginTests
     {
         [Fact]

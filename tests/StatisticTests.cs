@@ -78,7 +78,7 @@ namespace Tests
         }
     }
 
-    /// <summary>ReportBIZ.Statistic (design.md section 6) through /biz/Report/StatisticHND.ashx with a logged-in cookie.</summary>
+    /// <summary>ReportBIZ.Statistic through /biz/Report/StatisticHND.ashx with a logged-in cookie.</summary>
     public class StatisticTests : IClassFixture<StatisticFixture>
     {
         readonly StatisticFixture f;

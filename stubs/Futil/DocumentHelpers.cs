@@ -2,9 +2,8 @@
 // No served package renders HTML, so these are plain stand-ins: the HTML's text (tags removed,
 // entities decoded, <br>/<p> and other blocks as line breaks) goes into a real .docx (NPOI, a
 // paragraph per line) or a real .pdf (PDFsharp, a text line per line), sent through the current
-// response as export.docx / export.pdf. The PDF uses one TrueType font found on the machine
-// (DejaVuSans from Debian's fonts-dejavu-core when present), so characters it lacks, such as
-// Chinese, show as missing glyphs.
+// response as export.docx / export.pdf. The PDF uses one TrueType font, DejaVuSans from Debian's
+// fonts-dejavu-core, so characters it lacks, such as Chinese, show as missing glyphs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -129,7 +128,7 @@ namespace Futil
         }
 
         /// <summary>
-        /// Serves every family from one TrueType file found on the machine.
+        /// Serves every family from the DejaVuSans TrueType file.
         /// </summary>
         private class FileFontResolver : IFontResolver
         {
@@ -152,22 +151,12 @@ namespace Futil
 
             private static string FindFontFile()
             {
-                string[] preferred =
+                const string dejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+                if (!File.Exists(dejaVu))
                 {
-                    "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf",
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "arial.ttf")
-                };
-                string found = preferred.FirstOrDefault(File.Exists);
-                if (found == null && Directory.Exists("/usr/share/fonts"))
-                {
-                    found = Directory.GetFiles("/usr/share/fonts", "*.ttf", SearchOption.AllDirectories)
-                        .OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault();
+                    throw new FileNotFoundException("PDFHelper needs the DejaVu font (install fonts-dejavu-core).", dejaVu);
                 }
-                if (found == null)
-                {
-                    throw new FileNotFoundException("PDFHelper needs a TrueType font: none found under /usr/share/fonts (install fonts-dejavu-core).");
-                }
-                return found;
+                return dejaVu;
             }
         }
     }
