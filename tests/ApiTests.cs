@@ -82,6 +82,11 @@ namespace Tests
             string orphan = Guid.NewGuid().ToString();
             Site.Api("addorupdatedepart", new { DeptGUID = orphan, DeptName = "孤", DeptCode = "GU", PDeptGUID = "NO-SUCH-PARENT", Status = 1 }, token);
             Assert.Equal("ROOT-DEPART", Site.Scalar("select PGUID from Org_depart where GUID = @g", "g", orphan));
+
+            Assert.Equal("成功", Site.Api("addorupdatedepart", new { request.DeptGUID, request.DeptName, request.DeptCode, PDeptGUID = orphan, request.Status }, token)["Message"].Value<string>());
+            Assert.Equal(orphan, Site.Scalar("select PGUID from Org_depart where GUID = @g", "g", guid));
+            Assert.Equal("成功", Site.Api("addorupdatedepart", new { request.DeptGUID, request.DeptName, request.DeptCode, PDeptGUID = orphan, Status = 0 }, token)["Message"].Value<string>());
+            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select STATUS from Org_depart where GUID = @g", "g", guid)));
         }
 
         [Fact]
@@ -93,6 +98,15 @@ namespace Tests
             Assert.Equal("成功", Site.Api("addorupdateuser", new { GUID = guid, Name = "乙", Code = code, DeptGUID = "ROOT-DEPART", Status = 1 }, token)["Message"].Value<string>());
             Assert.Equal(2, Convert.ToInt32(Site.Scalar("select VER from Org_user where GUID = @g", "g", guid)));
             Assert.Equal("乙", Site.Scalar("select CNNAME from Org_user where GUID = @g", "g", guid));
+
+            string depart = Guid.NewGuid().ToString();
+            Site.Api("addorupdatedepart", new { DeptGUID = depart, DeptName = "乙部", DeptCode = "YB", PDeptGUID = "ROOT-DEPART", Status = 1 }, token);
+            var user = new { GUID = guid, Name = "乙", Code = code, Email = "e", Phone = "p", DeptGUID = "ROOT-DEPART", Status = 1 };
+            Site.Api("addorupdateuser", user, token);
+            Assert.Equal("成功", Site.Api("addorupdateuser", new { user.GUID, user.Name, user.Code, user.Email, user.Phone, DeptGUID = depart, user.Status }, token)["Message"].Value<string>());
+            Assert.Equal(depart, Site.Scalar("select DEPARTGUID from Org_user where GUID = @g", "g", guid));
+            Assert.Equal("成功", Site.Api("addorupdateuser", new { user.GUID, user.Name, Code = code + "x", user.Email, user.Phone, DeptGUID = depart, user.Status }, token)["Message"].Value<string>());
+            Assert.Equal(code + "x", Site.Scalar("select LOGINNAME from Org_user where GUID = @g", "g", guid));
         }
     }
 }

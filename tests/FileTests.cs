@@ -81,6 +81,8 @@ namespace Tests
             long past = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60;
             foreach (string bad in new[] { Regex.Replace(url, "token=.*", "token=0badc0de"), path + "?expire=" + past + "&token=" + Sign(path, past), path })
                 Assert.EndsWith("/login.html", Site.Get(bad).Headers.Location?.ToString());
+            Assert.EndsWith("/login.html", Site.Get(path, "no-such-token").Headers.Location?.ToString());
+            Assert.Equal(new byte[] { 1, 2, 3 }, Bytes(Site.Get(path, token)));
             File.Delete(Disk(cur));
             Assert.Equal(HttpStatusCode.NotFound, Site.Get(url).StatusCode);
         }
@@ -98,6 +100,9 @@ namespace Tests
             JObject r = Upload("/api/upload", "a.txt", new byte[] { 1 }, null, "TOKEN", token, "issmall", "0");
             Assert.True(File.Exists(Disk(r["currname"])));
             Assert.Equal(0L, Site.Scalar("select count(*) from Ot_Affix where CURNAME = @c", "c", (string)r["currname"]));
+            string page = "page" + Guid.NewGuid().ToString("N");
+            Assert.Equal("文件类型不允许", (string)Upload("/api/upload", page + ".aspx", new byte[] { 1 }, null, "TOKEN", token, "issmall", "1")["msg"]);
+            Assert.Empty(Directory.GetFiles(Disk(""), page + "_*"));
         }
 
         /// <summary>Uploads pieces (issmall=0) in the order given, merges them through okPath; the answer.</summary>
@@ -118,6 +123,14 @@ namespace Tests
             Assert.Equal(user + "|" + r["affixguid"] + "|" + r["currname"] + "|" + r["currname"], Row(r["id"]));
             var outside = new Dictionary<string, string> { { "TOKEN", token }, { "fnames", "\\..\\..\\0_x" }, { "fullname", "x.txt" } };
             Assert.Contains("路径不合法", Site.Post("/api/uploadok", outside).Text());
+            string loose = "0_" + Guid.NewGuid() + ".txt";
+            File.WriteAllText(Path.Combine(Root, "web", loose), "site file");
+            outside["fnames"] = loose;
+            Assert.Contains("路径不合法", Site.Post("/api/uploadok", outside).Text());
+            Assert.True(File.Exists(Path.Combine(Root, "web", loose)));
+            File.Delete(Path.Combine(Root, "web", loose));
+            outside["fullname"] = "x.aspx";
+            Assert.Equal("文件类型不允许", (string)Site.Post("/api/uploadok", outside).Json()["msg"]);
         }
 
         [Fact]
@@ -149,6 +162,16 @@ namespace Tests
             }
             Assert.Equal("abc", File.ReadAllText(Disk(file["currname"])));
             Assert.Equal(user + "|" + guid + "|" + file["currname"] + "|", Row(file["id"]));
+            string made = (string)Upload(path, "blob", new[] { (byte)'x' }, cookie, "piecetotal", "2", "pieceindex", "0", "filename", name)["Data"][0]["affixguid"];
+            file = Upload(path, "blob", new[] { (byte)'y' }, cookie, "piecetotal", "2", "pieceindex", "1", "filename", name, "affixguid", made)["Data"][0];
+            Assert.Equal("xy", File.ReadAllText(Disk(file["currname"])));
+            string anonymous = Guid.NewGuid().ToString();
+            var form = new MultipartFormDataContent { { new StringContent("2"), "piecetotal" }, { new StringContent("0"), "pieceindex" }, { new StringContent(name), "filename" } };
+            form.Add(new StringContent(anonymous), "affixguid");
+            form.Add(new ByteArrayContent(new byte[] { 1 }), "file", "blob");
+            Assert.EndsWith("/login.html", Site.Send(HttpMethod.Post, path, form).Headers.Location?.ToString());
+            Assert.False(File.Exists(Disk(Path.GetFileNameWithoutExtension(name) + "_" + anonymous + ".txt")));
+            Assert.Equal("文件类型不允许", (string)Upload(path, "b", new byte[] { 1 }, cookie, "piecetotal", "1", "pieceindex", "0", "filename", "n.aspx")["ErrorString"]);
             Assert.Equal("参数不合法！", (string)Upload(path, null, null, cookie, "piecetotal", "1", "pieceindex", "0", "filename", "n.txt")["ErrorString"]);
             Assert.Equal("参数不合法！", (string)Upload(path, "b", new byte[] { 1 }, cookie, "piecetotal", "1", "pieceindex", "1", "filename", "n.txt")["ErrorString"]);
         }

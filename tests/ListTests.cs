@@ -150,6 +150,7 @@ namespace Tests
         public void FromReportFiltersByFieldCodes()
         {
             Assert.Equal(new[] { "banana", "cherry" }, f.Names("RPTID=" + f.A + "&fromreport=1&min_QTY=10&max_QTY=30").OrderBy(p => p));
+            Assert.Equal(new[] { "cherry" }, f.Names("RPTID=" + f.A + "&fromreport=1&min_QTY=20"));
             Assert.Equal(new[] { "cherry" }, f.Names("RPTID=" + f.A + "&fromreport=1&KIND=A&month_DAY=3&year_DAY=2024"));
         }
 

@@ -17,6 +17,10 @@ namespace Business
         /// 主体数据库上下文。
         /// </summary>
         public Elvirix_Dbcontext _Qy_Dbcontext = new Elvirix_Dbcontext("fyydbconn"); 
+        /// <summary>
+        /// 服务器会当作程序执行的扩展名，不允许上传。
+        /// </summary>
+        private static readonly string[] ScriptExts = { ".aspx", ".ashx", ".asmx", ".axd", ".rem", ".soap", ".svc", ".cshtml", ".vbhtml" };
          /// <summary>
         /// 当前用户的附件文件是否可下载。
         /// </summary>
@@ -96,6 +100,11 @@ namespace Business
 
             HttpPostedFile fileitem = HttpContext.Current.Request.Files[0];//获取的文件
             string ext = Path.GetExtension(fileitem.FileName);//获取扩展名
+            if (ScriptExts.Contains(ext.ToLower()))
+            {
+                result.msg = "文件类型不允许";
+                return result;
+            }
             string timename = Path.GetFileNameWithoutExtension(fileitem.FileName) + "_" + DateTime.Now.ToString("yyyyMMddhhmmssffff");
             string newFileName = string.Format("{0}{1}", timename,ext);
             string fullFilePath = Path.Combine(fileBasePath, newFileName);
@@ -240,6 +249,11 @@ namespace Business
             fileNames = fileNames.OrderBy(p => p.Index).ToList();
             string fileBasePath = HttpContext.Current.Server.MapPath("~/");
             string ext = Path.GetExtension(origname);//获取扩展名
+            if (ScriptExts.Contains(ext.ToLower()))
+            {
+                result.msg = "文件类型不允许";
+                return result;
+            }
             result.ext = ext;
             result.origname = origname;
             string timename = Path.GetFileNameWithoutExtension(origname) + "_" + DateTime.Now.ToString("yyyyMMddhhmmssffff");
@@ -301,9 +315,10 @@ namespace Business
         {
             if (files.Count <= 0) throw new Exception("文件列表为空");
             var baseDir = context.Server.MapPath("~/");
+            var pieceDir = context.Server.MapPath("~/Affix/file");
             foreach (var file in files)
             {
-                if (!File.Exists(GetPathInBase(baseDir, file.FileName)))
+                if (!File.Exists(GetPathInBase(baseDir, file.FileName, pieceDir)))
                 {
                     throw new Exception($"文件{file}不存在");
                 }
@@ -315,21 +330,26 @@ namespace Business
                 FileStream readFile = null;
                 for (var i = 0; i < files.Count; i++)
                 {
-                    var fullPath = GetPathInBase(baseDir, files[i].FileName);
-                    readFile = new FileStream(fullPath, FileMode.Open);
-                    while ((length = readFile.Read(buffer, 0, buffer.Length)) > 0)
+                    var fullPath = GetPathInBase(baseDir, files[i].FileName, pieceDir);
+                    using (readFile = new FileStream(fullPath, FileMode.Open))
                     {
-                        writeFile.Write(buffer, 0, length);
+                        while ((length = readFile.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            writeFile.Write(buffer, 0, length);
+                        }
+                        readFile.Close();
                     }
-                    readFile.Close();
                     File.Delete(fullPath);
                 }
             }
         }
 
-        private static string GetPathInBase(string baseDir, string relativePath)
+        /// <summary>
+        /// baseDir 下的 relativePath，须在 folder（默认 baseDir）之内。
+        /// </summary>
+        private static string GetPathInBase(string baseDir, string relativePath, string folder = null)
         {
-            string basePath = Path.GetFullPath(baseDir);
+            string basePath = Path.GetFullPath(folder ?? baseDir);
             if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 basePath += Path.DirectorySeparatorChar;
@@ -455,7 +475,14 @@ namespace Business
                     affixGUID = Guid.NewGuid().ToString();//如果首次不加guid,则理解为新文件
                 }
 
+                var userid = ConvertExt.ToInt(SessionBIZ.FetchCurrUser(true).ID);
                 string ext = Path.GetExtension(filename);//获取扩展名
+                if (ScriptExts.Contains(ext.ToLower()))
+                {
+                    result.Success = false;
+                    result.ErrorString = "文件类型不允许";
+                    return result;
+                }
                 var filePath = GetPathInBase(fileBasePath + "\\", Path.GetFileNameWithoutExtension(filename) + "_" + affixGUID + ext);
 
                 using (var fs = new FileStream(filePath, FileMode.Append, FileAccess.Write))
@@ -493,7 +520,7 @@ namespace Business
                     affix.CURNAME = newFile.currname;
                     affix.ORINAME = newFile.origname;
                     affix.THUNAME = string.Empty;
-                    affix.USERID = ConvertExt.ToInt(SessionBIZ.FetchCurrUser(true).ID);
+                    affix.USERID = userid;
                     affix.ADDTIME = DateTime.Now;
                     affix.EDITTIME = DateTime.Now;
                     ExecuteResult er = _Qy_Dbcontext.Ot_Affix.Insert(affix);
@@ -511,6 +538,7 @@ namespace Business
                 else
                 {
                     newFile.status = 201;
+                    newFile.affixguid = affixGUID;
                 }
                 result.Data.Add(newFile);
                 result.Success = true;

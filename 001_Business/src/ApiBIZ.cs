@@ -381,7 +381,12 @@ namespace Business
                         isEdit = true;
                     }
 
-                    string existsPGUID = pdeptModel == null ? string.Empty : pdeptModel.GUID;
+                    if (syncAddOrUpdateDepartRequest.Status != existsModel.STATUS)
+                    {
+                        isEdit = true;
+                    }
+
+                    string existsPGUID = existsModel.PGUID.ToStringEx();
 
                     if (!syncAddOrUpdateDepartRequest.PDeptGUID.ToStringEx().Equals(existsPGUID))
                     {
@@ -490,7 +495,12 @@ namespace Business
                         isEdit = true;
                     }
 
-                    string existsDGUID = departModel == null ? string.Empty : departModel.GUID;
+                    if (!syncAddOrUpdateUserRequest.Code.ToStringEx().Equals(existsModel.LOGINNAME))
+                    {
+                        isEdit = true;
+                    }
+
+                    string existsDGUID = existsModel.DEPARTGUID.ToStringEx();
 
                     if (!syncAddOrUpdateUserRequest.DeptGUID.ToStringEx().Equals(existsDGUID))
                     {

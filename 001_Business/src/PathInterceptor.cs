@@ -32,7 +32,7 @@ namespace Business
             if (requestPath.ToLower().StartsWith("/affix/file/"))
             {
                 var fyseCookie = hCurrent.Request.Cookies["bralevan_cookie"];
-                if (fyseCookie == null)
+                if (fyseCookie == null || SessionBIZ.FetchCurrUser() == null)
                 {
                     long expire;
                     string token = hCurrent.Request["token"];
@@ -44,8 +44,8 @@ namespace Business
                         return;
                     }
 
-                    bool result = requestPath.EndsWith(".jpg") || requestPath.EndsWith(".jpeg")
-                        || requestPath.EndsWith(".png") || requestPath.EndsWith(".gif") || requestPath.EndsWith(".bmp");
+                    bool result = requestPath.ToLower().EndsWith(".jpg") || requestPath.ToLower().EndsWith(".jpeg")
+                        || requestPath.ToLower().EndsWith(".png") || requestPath.ToLower().EndsWith(".gif") || requestPath.ToLower().EndsWith(".bmp");
 
                     if (!result)
                     {

@@ -239,7 +239,7 @@ namespace Business
                                 }
                                 else
                                 {
-                                    ffield = list3.OrderBy(p => p.SORT.ToInt()).OrderBy(p => p.ID).FirstOrDefault(p => (p.TYPE == 3 && p.FTABLEID.ToInt() <= 0) || p.TYPE == 5);
+                                    ffield = list3.OrderBy(p => p.SORT.ToInt()).ThenBy(p => p.ID).FirstOrDefault(p => (p.TYPE == 3 && p.FTABLEID.ToInt() <= 0) || p.TYPE == 5);
                                 }
 
                                 if (ffield != null)
@@ -250,6 +250,10 @@ namespace Business
                                 {
                                     pagedquery.FieldIDS += field.CODE;
                                 }
+                            }
+                            else
+                            {
+                                pagedquery.FieldIDS += field.CODE;
                             }
                         }
                         else
@@ -268,7 +272,7 @@ namespace Business
                                     {
                                         pagedquery.WhereClause += " and ";
                                     }
-                                    if (field.TYPE == 1 && field.FTABLEID > 0)
+                                    if (field.TYPE == 1 && field.FTABLEID > 0 && ftable != null && ffield != null)
                                     {
                                         pagedquery.WhereClause += field.CODE + " in (select id from " + ftable.CODE + " where " + ffield.CODE + " like @" + ffield.CODE + ")";
                                         pagedquery.ParamList.Add(ffield.CODE, "%" + qvalue + "%");
@@ -429,7 +433,7 @@ namespace Business
                         {
                             case 1:
                             case 2:
-                                if (!string.IsNullOrEmpty(fieldcodemin) && !string.IsNullOrEmpty(fieldcodemax))
+                                if (!string.IsNullOrEmpty(fieldcodemin) || !string.IsNullOrEmpty(fieldcodemax))
                                 {
                                     if (!string.IsNullOrEmpty(fieldcodemin))
                                     {
@@ -551,7 +555,7 @@ namespace Business
                     }
                 }
 
-                var field3 = list.OrderBy(p => p.SORT.ToInt()).OrderBy(p => p.ID).FirstOrDefault(p => (p.TYPE == 3 && p.FTABLEID.ToInt() <= 0) || p.TYPE == 5);
+                var field3 = list.OrderBy(p => p.SORT.ToInt()).ThenBy(p => p.ID).FirstOrDefault(p => (p.TYPE == 3 && p.FTABLEID.ToInt() <= 0) || p.TYPE == 5);
                 if (field3 != null)
                 {
                     namestr = field3.CODE;

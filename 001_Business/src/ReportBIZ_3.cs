@@ -530,8 +530,7 @@ namespace Business
                     else
                     {
                         // A failure to list the query fields marks the whole result as failed, but
-                        // the data already placed in Model is still returned. Success is then set
-                        // back to true at the end of the try.
+                        // the data already placed in Model is still returned.
                         result.Success = false;
                         result.ErrorString = result_getquerylist.ErrorString;
                     }
@@ -679,7 +678,7 @@ namespace Business
                         HttpHelper.DownLoadFile(fileName, filePath);
                     }
                 }
-                result.Success = true;
+                result.Success = result.ErrorString == null;
             }
             catch (Exception ex)
             {

@@ -15,6 +15,7 @@ namespace Model {
 			this.ADDTIME = sz_accesslog.ADDTIME;
 			this.REFER_URL = sz_accesslog.REFER_URL;
 			this.FROMSS = sz_accesslog.FROMSS;
+			this.THREE_NAVID = sz_accesslog.THREE_NAVID;
 		}
 		public string PAGENAME { get; set; }	
 	}
