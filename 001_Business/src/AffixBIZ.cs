@@ -327,17 +327,15 @@ namespace Business
             using (FileStream writeFile = new FileStream(fullName, FileMode.Create))
             {
                 int length = 0;
-                FileStream readFile = null;
                 for (var i = 0; i < files.Count; i++)
                 {
                     var fullPath = GetPathInBase(baseDir, files[i].FileName, pieceDir);
-                    using (readFile = new FileStream(fullPath, FileMode.Open))
+                    using (var readFile = new FileStream(fullPath, FileMode.Open))
                     {
                         while ((length = readFile.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             writeFile.Write(buffer, 0, length);
                         }
-                        readFile.Close();
                     }
                     File.Delete(fullPath);
                 }

@@ -44,8 +44,9 @@ namespace Business
                         return;
                     }
 
-                    bool result = requestPath.ToLower().EndsWith(".jpg") || requestPath.ToLower().EndsWith(".jpeg")
-                        || requestPath.ToLower().EndsWith(".png") || requestPath.ToLower().EndsWith(".gif") || requestPath.ToLower().EndsWith(".bmp");
+                    string lowerPath = requestPath.ToLower();
+                    bool result = lowerPath.EndsWith(".jpg") || lowerPath.EndsWith(".jpeg")
+                        || lowerPath.EndsWith(".png") || lowerPath.EndsWith(".gif") || lowerPath.EndsWith(".bmp");
 
                     if (!result)
                     {
