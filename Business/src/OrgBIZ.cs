@@ -18,11 +18,11 @@ namespace Business
         public string FetchDepartFullName(Org_depart depart)
         {
             string fullName = depart.NAME;
-            Org_depart parent = depart.PID > 0 ? _Qy_Dbcontext.Org_depart.Fetch((long)depart.PID.ToInt()) : null;
+            Org_depart parent = depart.PID > 0 ? _Qy_Dbcontext.Org_depart.Fetch(depart.PID.ToInt()) : null;
             while (parent != null)
             {
                 fullName = parent.NAME + "/" + fullName;
-                parent = parent.PID > 0 ? _Qy_Dbcontext.Org_depart.Fetch((long)parent.PID.ToInt()) : null;
+                parent = parent.PID > 0 ? _Qy_Dbcontext.Org_depart.Fetch(parent.PID.ToInt()) : null;
             }
             return fullName;
         }

@@ -19,12 +19,12 @@ namespace Business
         /// </summary>
         public Tbl_table FetchTableByRPTID(int rptID)
         {
-            Rpt_report report = _Qy_Dbcontext.Rpt_report.Fetch((long)rptID);
+            Rpt_report report = _Qy_Dbcontext.Rpt_report.Fetch(rptID);
             if (report == null)
             {
                 return null;
             }
-            return _Qy_Dbcontext.Tbl_table.Fetch((long)report.TABLEID.ToInt());
+            return _Qy_Dbcontext.Tbl_table.Fetch(report.TABLEID.ToInt());
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace Business
             parms.Add("rptid", rptID);
             parms.Add("elementname", elementName);
             List<Rpt_reportelement> elements = _Qy_Dbcontext.Rpt_reportelement.FetchList("select e.* from Rpt_reportelement e join Rpt_reportstructure s on e.STRUCTUREID = s.ID where s.REPORTID = @rptid and e.ELEMENTNAME = @elementname order by s.SORT, s.ID", parms);
-            return elements.Select(p => _Qy_Dbcontext.Tbl_field.Fetch((long)p.ELEMENTVALUE.ToInt())).Where(p => p != null).ToList();
+            return elements.Select(p => _Qy_Dbcontext.Tbl_field.Fetch(p.ELEMENTVALUE.ToInt())).Where(p => p != null).ToList();
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace Business
             {
                 return null;
             }
-            return _Qy_Dbcontext.Tbl_field.Fetch((long)fh.GROUP_FIELDID);
+            return _Qy_Dbcontext.Tbl_field.Fetch(fh.GROUP_FIELDID);
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace Business
                             }
                             else if (field.ORGKEY == 1)
                             {
-                                Org_depart depart = _Qy_Dbcontext.Org_depart.Fetch((long)val.ToInt());
+                                Org_depart depart = _Qy_Dbcontext.Org_depart.Fetch(val.ToInt());
                                 name = depart != null ? depart.NAME : val;
                             }
                             cross_report.TempKeyList.Add(new Key { Code = node.ID + "_" + val, Name = name, Type = (level + 1) + "#" });
@@ -300,7 +300,7 @@ namespace Business
                 SUM_ELEM elem = column.TYPE == 13 ? cross_report.Sum_Elem_List.FirstOrDefault(p => p.ID == column.ID) : null;
                 if (elem != null && (elem.TYPE == 2 || elem.TYPE == 3))
                 {
-                    Tbl_field field = elem.FIELDID > 0 ? _Qy_Dbcontext.Tbl_field.Fetch((long)elem.FIELDID) : null;
+                    Tbl_field field = elem.FIELDID > 0 ? _Qy_Dbcontext.Tbl_field.Fetch(elem.FIELDID) : null;
                     if (field == null)
                     {
                         result.Success = false;
@@ -525,7 +525,7 @@ namespace Business
                 long nodeID = node.ID;
                 JH_TITLE jh = node.TYPE == 12 ? cross_report.Jh_Title_List.FirstOrDefault(p => p.ID == nodeID) : null;
                 List<string> vals = jh == null ? new List<string>() : SplitGroupVals(jh.GROUP_VALS);
-                Tbl_field field = jh != null && jh.GROUP_FIELDID > 0 && vals.Count > 0 ? _Qy_Dbcontext.Tbl_field.Fetch((long)jh.GROUP_FIELDID) : null;
+                Tbl_field field = jh != null && jh.GROUP_FIELDID > 0 && vals.Count > 0 ? _Qy_Dbcontext.Tbl_field.Fetch(jh.GROUP_FIELDID) : null;
                 if (field != null)
                 {
                     List<string> names = new List<string>();

@@ -28,7 +28,7 @@ namespace Business
                 Org_UserToken token = dbcontext.Org_UserToken.Fetch(new Org_UserToken { TOKEN = cookie.Value });
                 if (token != null)
                 {
-                    user = dbcontext.Org_user.Fetch((long)token.USERID.ToInt());
+                    user = dbcontext.Org_user.Fetch(token.USERID.ToInt());
                 }
             }
             if (user == null && redirectIfNone)

@@ -21,7 +21,7 @@ namespace Business
             int typeID = context.Request["TYPEID"].ToInt();
             if (typeID == 0)
             {
-                Tbl_field field = _Qy_Dbcontext.Tbl_field.Fetch((long)context.Request["FIELDID"].ToInt());
+                Tbl_field field = _Qy_Dbcontext.Tbl_field.Fetch(context.Request["FIELDID"].ToInt());
                 typeID = field == null ? 0 : field.DICTYPEID.ToInt();
             }
             Result<Key> result = new Result<Key>();
