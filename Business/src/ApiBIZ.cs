@@ -178,7 +178,7 @@ namespace Business
                 return result;
             }
 
-            Org_user _User = this._Qy_Dbcontext.Org_user.Fetch((long)_Token.USERID.ToInt());
+            Org_user _User = this._Qy_Dbcontext.Org_user.Fetch(_Token.USERID.ToInt());
             if (_User == null)
             {
                 result.Success = false;
@@ -206,8 +206,6 @@ namespace Business
                 Org_user model = new Org_user();
                 model.LOGINNAME = loginRequest.Name;
                 model.PASSWORD = loginRequest.Password;
-                ExecuteResult executeResult = new ExecuteResult();
-
                 model.PASSWORD = System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile(model.PASSWORD, "MD5");
                 model = this._Qy_Dbcontext.Org_user.Fetch(model);
                 if (model == null)
@@ -228,8 +226,7 @@ namespace Business
                 model.TOKEN = _TOKEN;
                 model.BEFORELOGINTIME = model.LASTLOGINTIME;
                 model.LASTLOGINTIME = DateTime.Now;
-                model.TOKEN = _TOKEN;
-                executeResult = this._Qy_Dbcontext.Org_user.Update(model);
+                ExecuteResult executeResult = this._Qy_Dbcontext.Org_user.Update(model);
                 if (!executeResult.Success)
                 {
                     syncResponse.Status = -1;
@@ -576,7 +573,7 @@ namespace Business
                     return syncResponse;
                 }
 
-                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch((long)model.TABLEID.ToInt());
+                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch(model.TABLEID.ToInt());
                 if (modelTable == null)
                 {
                     syncResponse.Status = -1;
@@ -679,7 +676,7 @@ namespace Business
                     return syncResponse;
                 }
 
-                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch((long)model.TABLEID.ToInt());
+                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch(model.TABLEID.ToInt());
                 if (modelTable == null)
                 {
                     syncResponse.Status = -1;
@@ -748,7 +745,6 @@ namespace Business
         public SyncResponseBase AddOrUpdateData(SyncAddOrUpdateDataRequest syncAddOrUpdateDataRequest)
         {
             SyncResponseBase syncResponse = new SyncResponseBase();
-            ExecuteResult result = new ExecuteResult();
 
             if (string.IsNullOrEmpty(syncAddOrUpdateDataRequest.RptCode))
             {
@@ -767,7 +763,7 @@ namespace Business
                     return syncResponse;
                 }
 
-                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch((long)model.TABLEID.ToInt());
+                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch(model.TABLEID.ToInt());
                 if (modelTable == null)
                 {
                     syncResponse.Status = -1;
@@ -775,7 +771,7 @@ namespace Business
                     return syncResponse;
                 }
 
-                result = this.AddOrUpdateData(model.ID.ToInt(), modelTable.CODE, syncAddOrUpdateDataRequest.GUID, syncAddOrUpdateDataRequest.DataList);
+                ExecuteResult result = this.AddOrUpdateData(model.ID.ToInt(), modelTable.CODE, syncAddOrUpdateDataRequest.GUID, syncAddOrUpdateDataRequest.DataList);
 
                 syncResponse.Status = result.Success ? 0 : -1;
                 syncResponse.Message = result.ResultString;
@@ -798,7 +794,6 @@ namespace Business
         public SyncResponseBase BatchAddOrUpdateData(SyncBatchAddOrUpdateDataRequest syncBatchAddOrUpdateDataRequest)
         {
             SyncResponseBase syncResponse = new SyncResponseBase();
-            ExecuteResult result = new ExecuteResult();
 
             if (string.IsNullOrEmpty(syncBatchAddOrUpdateDataRequest.RptCode))
             {
@@ -831,7 +826,7 @@ namespace Business
                     return syncResponse;
                 }
 
-                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch((long)model.TABLEID.ToInt());
+                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch(model.TABLEID.ToInt());
                 if (modelTable == null)
                 {
                     syncResponse.Status = -1;
@@ -842,7 +837,7 @@ namespace Business
                 foreach (SyncBatchAddOrUpdateDataRequestData data in syncBatchAddOrUpdateDataRequest.DataList)
                 {
 
-                    result = this.AddOrUpdateData(model.ID.ToInt(), modelTable.CODE, data.GUID, data.DataList);
+                    ExecuteResult result = this.AddOrUpdateData(model.ID.ToInt(), modelTable.CODE, data.GUID, data.DataList);
                     if (!result.Success)
                     {
                         syncResponse.Message += result.ResultString;
@@ -980,7 +975,7 @@ namespace Business
                     return syncResponse;
                 }
 
-                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch((long)model.TABLEID.ToInt());
+                Tbl_table modelTable = this._Qy_Dbcontext.Tbl_table.Fetch(model.TABLEID.ToInt());
                 if (modelTable == null)
                 {
                     syncResponse.Status = -1;
@@ -988,15 +983,13 @@ namespace Business
                     return syncResponse;
                 }
 
-                ExecuteResult result = new ExecuteResult();
-
                 string sql = "delete from " + modelTable.CODE + " where GUID = @GUID and ADDUSERID = " + this._UserID;
 
                 NHashtable parms = new NHashtable();
                 parms.Add("GUID", syncDeleteRequest.GUID);
 
                 //删除
-                result = this._Qy_Dbcontext.FetchBaseDbLogic().ExecuteSQLWithResult(sql, parms);
+                ExecuteResult result = this._Qy_Dbcontext.FetchBaseDbLogic().ExecuteSQLWithResult(sql, parms);
 
                 syncResponse.Status = result.Success ? 0 : -1;
 
@@ -1021,7 +1014,6 @@ namespace Business
         public SyncResponseBase GetFlowStatus(SyncGetFlowStatusRequest syncGetFlowStatusRequest) 
         {
             SyncResponseBase syncResponse = new SyncResponseBase();
-            List<SyncGetFlowStatusResponseData> getFlowStatusResponseData = new List<SyncGetFlowStatusResponseData>();
 
             if (string.IsNullOrEmpty(syncGetFlowStatusRequest.RptCode))
             {
@@ -1040,7 +1032,7 @@ namespace Business
                     return syncResponse;
                 }
 
-                Model.Fw_flow flowModel = this._Qy_Dbcontext.Fw_flow.Fetch(new Fw_flow() { REPORTID = model.ID.ToInt() });
+                Fw_flow flowModel = this._Qy_Dbcontext.Fw_flow.Fetch(new Fw_flow() { REPORTID = model.ID.ToInt() });
                 if (flowModel == null)
                 {
                     syncResponse.Status = -1;
@@ -1060,7 +1052,7 @@ namespace Business
                     parms.Add("bizguid",syncGetFlowStatusRequest.GUID);
                 }
 
-                 getFlowStatusResponseData = this._Qy_Dbcontext.FetchDbLogic<SyncGetFlowStatusResponseData>().FetchList(sql, parms);
+                List<SyncGetFlowStatusResponseData> getFlowStatusResponseData = this._Qy_Dbcontext.FetchDbLogic<SyncGetFlowStatusResponseData>().FetchList(sql, parms);
 
                 syncResponse.Data = JsonHelper.SerializeObject(getFlowStatusResponseData);
 
