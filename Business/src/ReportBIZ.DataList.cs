@@ -57,8 +57,7 @@ namespace Business
                             NoSuccess("无 tblid无对应rptid！");
                             return;
                         }
-                        var tmprptid = rptmodel.ID.ToInt();
-                        rptid = tmprptid.ToString();
+                        rptid = rptmodel.ID.ToInt().ToString();
                     }
                 }
                 else
@@ -84,10 +83,10 @@ namespace Business
                         }
                     }
                 }
-                int tmprptid2 = Convert.ToInt32(rptid);
+                int reportID = Convert.ToInt32(rptid);
 
                 //查询 表
-                var model = this.FetchTableByRPTID(tmprptid2);
+                var model = this.FetchTableByRPTID(reportID);
                 if (model == null)
                 {
                     NoSuccess("无 tbl");
@@ -95,7 +94,7 @@ namespace Business
                 }
 
                 //查询 表格显示数据
-                var list = FetchFieldListByRPTID(tmprptid2, "KBDZD");
+                var list = FetchFieldListByRPTID(reportID, "KBDZD");
                 if (list.Count == 0)
                 {
                     NoSuccess("表格未设计字段！");
@@ -103,7 +102,7 @@ namespace Business
                 }
 
                 //查询 搜索栏里的数据
-                var list2 = FetchFieldListByRPTID(tmprptid2, "DBDZD");
+                var list2 = FetchFieldListByRPTID(reportID, "DBDZD");
                 foreach (var wherefield in list2)
                 {
                     if (list.Count(p => p.ID == wherefield.ID.ToInt()) == 0)
@@ -112,15 +111,15 @@ namespace Business
                     }
                 }
 
-                var elementlist = FetchElements(tmprptid2, 4);
-                var elementlist2 = FetchElements(tmprptid2, 8);
+                var elementlist = FetchElements(reportID, 4);
+                var elementlist2 = FetchElements(reportID, 8);
 
                 //PagedQuery
                 var pagedquery = new PagedQuery();
 
                 if (frptflag == 1)
                 {
-                    Fw_flow fwmodel = this._Qy_Dbcontext.Fw_flow.Fetch(new Fw_flow { REPORTID = tmprptid2 });
+                    Fw_flow fwmodel = this._Qy_Dbcontext.Fw_flow.Fetch(new Fw_flow { REPORTID = reportID });
                     if (fwmodel == null)
                     {
                         NoSuccess("无 流程");
@@ -190,7 +189,7 @@ namespace Business
                         }
                     }
                 }
-                pagedquery.PageSize = (showinbox == "true" ? 5 : 20);
+                pagedquery.PageSize = (showinbox == "true" ? 5 : _PageSize);
                 //前台传入的参数
                 pagedquery.ParamList = new NHashtable();
                 if (!string.IsNullOrEmpty(fFieldCode))
@@ -580,12 +579,10 @@ namespace Business
 
                             if (flowfield2 != null)
                             {
-                                Fw_flow fwmodel2 = new Fw_flow();
-
                                 var rptmodel2 = this._Qy_Dbcontext.Rpt_report.Fetch(new Rpt_report { TABLEID = flowfield2.FTABLEID.ToInt(), TYPE = 2 });
                                 if (rptmodel2 != null)
                                 {
-                                    fwmodel2 = this._Qy_Dbcontext.Fw_flow.Fetch(new Fw_flow { REPORTID = rptmodel2.ID.ToInt() });
+                                    Fw_flow fwmodel2 = this._Qy_Dbcontext.Fw_flow.Fetch(new Fw_flow { REPORTID = rptmodel2.ID.ToInt() });
                                     if (fwmodel2 != null)
                                     {
                                         pagedquery.FieldIDS += ",(select bizstatus from v_" + fwmodel2.CODE + " v_" + fwmodel2.CODE + "2 where v_" + fwmodel2.CODE + "2.bizid = t." + flowfield2.CODE + ") as flow_bizstatus";
@@ -615,7 +612,7 @@ namespace Business
                     result.Model = arrlist;
 
                     //自定义报表显示的字段
-                    var result2 = FetchQueryFieldList(tmprptid2);
+                    var result2 = FetchQueryFieldList(reportID);
                     var result3 = new Result<ColField>();
                     if (!result2.Success)
                     {
@@ -625,7 +622,7 @@ namespace Business
                     else
                     {
                         //报表的columnfield
-                        result3 = FetchColFieldList(tmprptid2, arrlist);
+                        result3 = FetchColFieldList(reportID, arrlist);
                         if (!result3.Success)
                         {
                             result.Success = false;
@@ -675,7 +672,7 @@ namespace Business
                             var value = row[field.CODE.ToStringEx().Replace("t.", string.Empty)];
                             if (value != null && !string.IsNullOrEmpty(value.ToString()))
                             {
-                                if ((field.TYPE == 3))
+                                if (field.TYPE == 3)
                                 {
                                     //字典类型特殊转换
                                     if (field.DICTYPEID > 0)
