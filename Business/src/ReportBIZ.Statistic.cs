@@ -36,19 +36,17 @@ namespace Business
                     // The first field with a positive FTABLEID is taken as the link to the parent
                     // table whose type-2 report owns the workflow; if none links out, no
                     // restriction is added.
-                    Tbl_field custFiled
-                        = fieldList.FirstOrDefault(p => p.FTABLEID > 0);
-                    if (custFiled != null)
+                    Tbl_field custField = fieldList.FirstOrDefault(p => p.FTABLEID > 0);
+                    if (custField != null)
                     {
-                        Fw_flow flow = new Fw_flow();
                         Rpt_report reportFilterFlow = this._Qy_Dbcontext.Rpt_report.Fetch(new Rpt_report()
                         {
-                            TABLEID = Futil.ConvertExt.ToInt(custFiled.FTABLEID),
+                            TABLEID = Futil.ConvertExt.ToInt(custField.FTABLEID),
                             TYPE = 2
                         });
                         if (reportFilterFlow != null)
                         {
-                            flow = this._Qy_Dbcontext.Fw_flow.Fetch(new Fw_flow()
+                            Fw_flow flow = this._Qy_Dbcontext.Fw_flow.Fetch(new Fw_flow()
                             {
                                 REPORTID = Futil.ConvertExt.ToInt(reportFilterFlow.ID)
                             });
@@ -57,17 +55,15 @@ namespace Business
                                 // This assignment replaces WhereClause outright, so it must run
                                 // before the loop below, which only appends " and ..." terms to
                                 // whatever is already there.
-                                cross_report.WhereClause = custFiled.CODE + " in (select bizid from v_" + flow.CODE + " where IS_VIEWABLE(" + Futil.ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID) + ",'" + SessionBIZ.FetchCurrUser().ROLEIDS + "',adduserid,flowid,NEXTSN,bizstatus) and bizstatus>1 and NEXTSN = CURRFLOWNODESN)";
+                                cross_report.WhereClause = custField.CODE + " in (select bizid from v_" + flow.CODE + " where IS_VIEWABLE(" + Futil.ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID) + ",'" + SessionBIZ.FetchCurrUser().ROLEIDS + "',adduserid,flowid,NEXTSN,bizstatus) and bizstatus>1 and NEXTSN = CURRFLOWNODESN)";
                             }
                         }
                     }
                 }
             }
             cross_report.WhereHashtable = new NHashtable();
-            List<Rpt_reportelement> apiList
-                = FetchElements(Futil.ConvertExt.ToInt(cross_report.Rpt_Report.ID), 4);
-            List<Tbl_field> dbList
-                = FetchFieldListByRPTID(Futil.ConvertExt.ToInt(cross_report.Rpt_Report.ID), "DBDZD");
+            List<Rpt_reportelement> apiList = FetchElements(Futil.ConvertExt.ToInt(cross_report.Rpt_Report.ID), 4);
+            List<Tbl_field> dbList = FetchFieldListByRPTID(Futil.ConvertExt.ToInt(cross_report.Rpt_Report.ID), "DBDZD");
             // j is the 1-based index of the submitted query inputs Q1, Q2, ... and must advance in
             // step with the field list. Range conditions (types 2 and 7) read two inputs and
             // advance j one extra time, so adding or removing a field shifts the index of every
@@ -76,12 +72,9 @@ namespace Business
             cross_report.QueryURL = string.Empty;
             foreach (Tbl_field field in dbList)
             {
-                string condition_type
-                    = FetchElementValue(apiList, "DBDZD", field.ID.ToString(), "DKJBXXS");
-                string condition_format
-                    = FetchElementValue(apiList, "DBDZD", field.ID.ToString(), "DGSEXP");
-                string val
-                    = context.Request["Q" + j.ToString()];
+                string condition_type = FetchElementValue(apiList, "DBDZD", field.ID.ToString(), "DKJBXXS");
+                string condition_format = FetchElementValue(apiList, "DBDZD", field.ID.ToString(), "DGSEXP");
+                string val = context.Request["Q" + j.ToString()];
                 // An empty year filter (condition type 3) on a type-4 field falls back to the
                 // current year, so such a field always adds a condition.
                 if (string.IsNullOrEmpty(val))
@@ -134,13 +127,11 @@ namespace Business
                     }
                     else if (condition_type == "2")
                     {
-                        string min
-                            = context.Request["Q" + j.ToString()];
+                        string min = context.Request["Q" + j.ToString()];
                         // Both inputs are read for a range: min at Qj and max at Qj+1. The final
                         // j++ at the bottom of the loop then moves past both.
                         j++;
-                        string max
-                            = context.Request["Q" + j.ToString()];
+                        string max = context.Request["Q" + j.ToString()];
                         if (!string.IsNullOrEmpty(min))
                         {
                             if (!string.IsNullOrEmpty(cross_report.WhereClause))
@@ -242,8 +233,7 @@ namespace Business
                         // For example, the value 20240105 matches any time on that day.
                         cross_report.WhereClause += "DATE_FORMAT(" + field.CODE + ",'%Y%m%d%H%i%s') like @" + field.CODE;
 
-                        string val_format
-                            = "";
+                        string val_format = "";
                         if (string.IsNullOrEmpty(condition_format))
                         {
                             condition_format = "yyyy-MM-dd";
@@ -278,13 +268,10 @@ namespace Business
                                                      .Replace(":MM", ":mm");
                         }
 
-                        string min
-                            = context.Request["Q" + j.ToString()];
+                        string min = context.Request["Q" + j.ToString()];
                         j++;
-                        string max
-                            = context.Request["Q" + j.ToString()];
-                        string val_format
-                            = "";
+                        string max = context.Request["Q" + j.ToString()];
+                        string val_format = "";
                         if (!string.IsNullOrEmpty(min))
                         {
                             if (!string.IsNullOrEmpty(cross_report.WhereClause))
@@ -337,12 +324,9 @@ namespace Business
         /// <param name="context"></param>
         public void StatisticHND(HttpContext context)
         {
-            Result<System.Collections.ArrayList> result
-                = this.Statistic(context);
-            string Json
-               = JsonHelper.SerializeObject(result);
-            HttpHelper.ResponseJsonWrite(Json);
-            return;
+            Result<System.Collections.ArrayList> result = this.Statistic(context);
+            string json = JsonHelper.SerializeObject(result);
+            HttpHelper.ResponseJsonWrite(json);
         }
 
         /// <summary>
@@ -353,14 +337,10 @@ namespace Business
         {
             // All failures are reported through Success/ErrorString instead of thrown exceptions.
             // Any exception in the try is caught and its full text is returned as ErrorString.
-            Result<System.Collections.ArrayList> result
-                = new Result<System.Collections.ArrayList>();
-            string rptID
-                = context.Request["RPTID"];
-            string export
-                = context.Request["EXPORT"];
-            int rptIDInt
-                = 0;
+            Result<System.Collections.ArrayList> result = new Result<System.Collections.ArrayList>();
+            string rptID = context.Request["RPTID"];
+            string export = context.Request["EXPORT"];
+            int rptIDInt = 0;
             try
             {
                 if (string.IsNullOrEmpty(rptID))
@@ -370,8 +350,7 @@ namespace Business
                     return result;
                 }
                 rptIDInt = Convert.ToInt32(rptID);
-                Cross_Report cross_report
-                    = new Cross_Report();
+                Cross_Report cross_report = new Cross_Report();
                 //读取报表格式
                 cross_report.Rpt_Report = _Qy_Dbcontext.Rpt_report.Fetch(rptIDInt);
                 if (cross_report.Rpt_Report == null)
@@ -415,23 +394,17 @@ namespace Business
                     return result;
                 }
                 //读取叶子结点的名称
-                cross_report.X_Leaf_Title_List = Fetch_Leaf_Title_List(cross_report
-                                                                    , Futil.ConvertExt.ToInt(cross_report.X_Root.ID)
-                                                                   , 1);
-                cross_report.Y_Leaf_Title_List = Fetch_Leaf_Title_List(cross_report
-                                                                    , Futil.ConvertExt.ToInt(cross_report.Y_Root.ID)
-                                                                    , 2);
+                cross_report.X_Leaf_Title_List = Fetch_Leaf_Title_List(cross_report, Futil.ConvertExt.ToInt(cross_report.X_Root.ID), 1);
+                cross_report.Y_Leaf_Title_List = Fetch_Leaf_Title_List(cross_report, Futil.ConvertExt.ToInt(cross_report.Y_Root.ID), 2);
                 // The first Y leaf of type 11 supplies the grouping field for the row axis.
-                Rpt_reportstructure group_top_x
-                    = cross_report.Y_Leaf_Title_List.FirstOrDefault(p => p.TYPE == 11);
-                if (group_top_x == null)
+                Rpt_reportstructure group_top_y = cross_report.Y_Leaf_Title_List.FirstOrDefault(p => p.TYPE == 11);
+                if (group_top_y == null)
                 {
                     result.Success = false;
                     result.ErrorString = "Y方向无标题定义";
                     return result;
                 }
-                Tbl_field groupField
-                    = Fetch_GroupField(group_top_x, cross_report);
+                Tbl_field groupField = Fetch_GroupField(group_top_y, cross_report);
                 if (groupField == null)
                 {
                     result.Success = false;
@@ -442,9 +415,7 @@ namespace Business
                 // the full structure instead of the leaves alone.
                 if (groupField.ORGKEY == 1)
                 {
-                    cross_report.Y_Leaf_Title_List
-                        = Fetch_Structure_Title_List(cross_report, Futil.ConvertExt.ToInt(cross_report.Y_Root.ID)
-                                                                  , 2);
+                    cross_report.Y_Leaf_Title_List = Fetch_Structure_Title_List(cross_report, Futil.ConvertExt.ToInt(cross_report.Y_Root.ID), 2);
                 }
                 //得到横向标题列表
                 Fetch_Title_List(cross_report, Futil.ConvertExt.ToInt(cross_report.X_Root.ID), 1);
@@ -495,8 +466,7 @@ namespace Business
                 //构造查询条件
                 Build_Where(context, cross_report);
                 //构造区域数据源
-                Result<REGION_DS> result_build
-                    = Build_Region_DS(cross_report);
+                Result<REGION_DS> result_build = Build_Region_DS(cross_report);
                 if (!result_build.Success)
                 {
                     result.Success = false;
@@ -510,8 +480,7 @@ namespace Business
                 cross_report.DataSource = Fill_Calcu_Region_DS(cross_report);
                 if (export != "true")
                 {
-                    ArrayList dataList
-                        = DataTableHelper.DataTableToArrayList(cross_report.DataSource);
+                    ArrayList dataList = DataTableHelper.DataTableToArrayList(cross_report.DataSource);
                     //data
                     result.Model = dataList;
                     //x
@@ -521,8 +490,7 @@ namespace Business
                     //y
                     result.Obj2 = cross_report.Y_Title_List;
                     //查询字段
-                    Result<QueryField> result_getquerylist
-                        = FetchQueryFieldList(rptIDInt);
+                    Result<QueryField> result_getquerylist = FetchQueryFieldList(rptIDInt);
                     if (result_getquerylist.Success)
                     {
                         result.Obj3 = result_getquerylist.Data;
@@ -535,8 +503,7 @@ namespace Business
                         result.ErrorString = result_getquerylist.ErrorString;
                     }
                     //读取明细ID
-                    Rpt_report listReport
-                        = FetchReport(Futil.ConvertExt.ToInt(cross_report.Tbl_Table.ID), 2);
+                    Rpt_report listReport = FetchReport(Futil.ConvertExt.ToInt(cross_report.Tbl_Table.ID), 2);
                     result.Obj4 = listReport != null ? Futil.ConvertExt.ToInt(listReport.ID) : 0;
                     //root y有几个
                     result.Reserve2 = branchNO == 1 ? "1" : (branchNO - 1).ToString();
@@ -546,12 +513,9 @@ namespace Business
                 else
                 {
 
-                    string fileName
-                        = cross_report.Rpt_Report.NAME + "导出_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xls";
-                    string filePath
-                        = context.Server.MapPath("~/Affix/file/") + fileName;
-                    ExcelHelper _ExcelHelper
-                        = new ExcelHelper(filePath);
+                    string fileName = cross_report.Rpt_Report.NAME + "导出_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xls";
+                    string filePath = context.Server.MapPath("~/Affix/file/") + fileName;
+                    ExcelHelper _ExcelHelper = new ExcelHelper(filePath);
                     
                     string first_title = string.Empty;
                     #region 拼一个头,表头的格式:Y轴肯定在左侧,X轴在表头
@@ -616,14 +580,11 @@ namespace Business
                     // reserves the second cell of the first header row.
                     if (y_max == 3)
                     {
-                        first_title
-                          = cross_report.Y_Title_List[0].Name
-                          + "#";
+                        first_title = cross_report.Y_Title_List[0].Name + "#";
                     }
                     else
                     {
-                        first_title
-                          = cross_report.Y_Title_List[0].Name;
+                        first_title = cross_report.Y_Title_List[0].Name;
                     }
                     #endregion
                     #region 这一块主要是画上X标题的形状,将第一列的X定义出来
@@ -640,10 +601,8 @@ namespace Business
                                 first_title += "#";
                             }
                             first_title += x_title.Name;
-                            List<Key> child
-                                = cross_report.X_Title_List.Where(p => p.PCode == x_title.Code).ToList();
-                            string group
-                                = string.Empty;
+                            List<Key> child = cross_report.X_Title_List.Where(p => p.PCode == x_title.Code).ToList();
+                            string group = string.Empty;
                             foreach (Key key in child)
                             {
                                 if (!string.IsNullOrEmpty(group))
@@ -665,12 +624,10 @@ namespace Business
                     // it. The rows of the two tables are joined by position, so their order must
                     // match.
                     cross_report.DataSource.Columns.RemoveAt(0);
-                    DataTable merge_dt
-                        = Futil.DataTableHelper.UniteDataTable(first_dt, cross_report.DataSource, "report_ds");
+                    DataTable merge_dt = Futil.DataTableHelper.UniteDataTable(first_dt, cross_report.DataSource, "report_ds");
                     #endregion
 
-                    int excelResult
-                        = _ExcelHelper.DataTableToExcel(merge_dt, cross_report.Rpt_Report.NAME, first_title,false);
+                    int excelResult = _ExcelHelper.DataTableToExcel(merge_dt, cross_report.Rpt_Report.NAME, first_title,false);
                     // The download is sent only when the spreadsheet writer does not report a
                     // negative result.
                     if (excelResult >= 0)
@@ -695,14 +652,12 @@ namespace Business
         /// <param name="context"></param>
         public void Fetch_GroupVal_List(HttpContext context)
         {
-            string fieldID
-                = context.Request["FIELDID"];
+            string fieldID = context.Request["FIELDID"];
             if (string.IsNullOrEmpty(fieldID))
             {
                 return;
             }
-            Tbl_field field
-                = _Qy_Dbcontext.Tbl_field.Fetch(Convert.ToInt32(fieldID));
+            Tbl_field field = _Qy_Dbcontext.Tbl_field.Fetch(Convert.ToInt32(fieldID));
             // Lookup values come from the first source that applies, in this order: a dictionary,
             // then the organisation tree, then a linked table. A field with none of these gets no
             // response.
@@ -726,8 +681,7 @@ namespace Business
         /// <param name="elemID">当前节点ID</param>
         public Rpt_reportstructure GETRoot(int elemID)
         {
-            Rpt_reportstructure target
-                = _Qy_Dbcontext.Rpt_reportstructure.Fetch(elemID);
+            Rpt_reportstructure target = _Qy_Dbcontext.Rpt_reportstructure.Fetch(elemID);
             if (target != null)
             {
                 // This walks up through PID until it reaches an axis root (type 100 or 200). It
@@ -750,33 +704,28 @@ namespace Business
         /// <param name="context"></param>
         public void Down_IMPTL(HttpContext context)
         {
-            string rptID
-                 = context.Request["RPTID"];
+            string rptID = context.Request["RPTID"];
             if (string.IsNullOrEmpty(rptID))
             {
                 return;
             }
-            DataTable tempDt
-              = new DataTable();
+            DataTable tempDt = new DataTable();
 
-            Tbl_table table
-               = FetchTableByRPTID(Convert.ToInt32(rptID));
+            Tbl_table table = FetchTableByRPTID(Convert.ToInt32(rptID));
             if (table == null)
             {
                 return;
             }
             // The template's columns come from the type-1 report of the same table, not from the
             // requested report itself.
-            Rpt_report hbReport
-               = _Qy_Dbcontext.Rpt_report.Fetch("select * from Rpt_report where TYPE = 1 and TABLEID = " + Futil.ConvertExt.ToInt(table.ID));
+            Rpt_report hbReport = _Qy_Dbcontext.Rpt_report.Fetch("select * from Rpt_report where TYPE = 1 and TABLEID = " + Futil.ConvertExt.ToInt(table.ID));
 
             if (hbReport == null)
             {
                 return;
             }
 
-            List<Tbl_field> fieldList
-                 = FetchFieldListByRPTID(Futil.ConvertExt.ToInt(hbReport.ID), "HBDZD");
+            List<Tbl_field> fieldList = FetchFieldListByRPTID(Futil.ConvertExt.ToInt(hbReport.ID), "HBDZD");
 
             foreach (Tbl_field field in fieldList)
             {
@@ -785,19 +734,14 @@ namespace Business
                tempDt.Columns.Add(field.NAME + "_" + field.CODE, typeof(string));
             }
 
-            DataRow dr
-                = tempDt.NewRow();
+            DataRow dr = tempDt.NewRow();
             // A single blank row is added so the exported sheet carries the header row.
             tempDt.Rows.Add(dr);
 
-            string fileName
-                = table.NAME+ "导入模板.xlsx";
-            string filePath
-                = context.Server.MapPath("~/Affix/file/") + fileName;
-            ExcelHelper _ExcelHelper
-                = new ExcelHelper(filePath);
-            int excelResult
-                = _ExcelHelper.DataTableToExcel(tempDt, table.NAME, true);
+            string fileName = table.NAME+ "导入模板.xlsx";
+            string filePath = context.Server.MapPath("~/Affix/file/") + fileName;
+            ExcelHelper _ExcelHelper = new ExcelHelper(filePath);
+            int excelResult = _ExcelHelper.DataTableToExcel(tempDt, table.NAME, true);
             // This check requires a result greater than 0, while the statistics export above
             // accepts 0 as well.
             if (excelResult > 0)
@@ -807,61 +751,36 @@ namespace Business
         }
         private Rpt_report FetchReport(int tblID, int rptType)
         {
-            Rpt_report rpt_report
-               = _Qy_Dbcontext.Rpt_report.Fetch("select * from Rpt_report where TABLEID=" + tblID + " and TYPE=" + rptType);
-            return rpt_report;
+            return _Qy_Dbcontext.Rpt_report.Fetch("select * from Rpt_report where TABLEID=" + tblID + " and TYPE=" + rptType);
         }
-        private Rpt_reportelement FetchReportElement(int tblID
-                                                     , int rptType
-                                                     , int fieldID
-                                                     , string elementName)
+        private Rpt_reportelement FetchReportElement(int tblID, int rptType, int fieldID, string elementName)
         {
-            Rpt_reportelement result
-                = new Rpt_reportelement();
-            Rpt_report hbReport
-               = FetchReport(tblID, rptType);
+            Rpt_report hbReport = FetchReport(tblID, rptType);
             if (hbReport == null)
             {
                 return null;
             }
-            List<Rpt_reportelement> elementList
-                 = _Qy_Dbcontext.Rpt_reportelement.FetchList("select * from Rpt_reportelement where STRUCTUREID in (select ID from Rpt_reportstructure where REPORTID = " + hbReport.ID + ")");
+            List<Rpt_reportelement> elementList = _Qy_Dbcontext.Rpt_reportelement.FetchList("select * from Rpt_reportelement where STRUCTUREID in (select ID from Rpt_reportstructure where REPORTID = " + hbReport.ID + ")");
             // The element whose name contains BDZD and whose value equals the field ID picks out
             // the structure node. The requested element is then looked up by name on that same
             // node.
-            Rpt_reportelement bdzdReportelement
-                 = elementList.FirstOrDefault(p => p.ELEMENTNAME.Contains("BDZD") && Futil.ConvertExt.ToStringEx(p.ELEMENTVALUE) == fieldID.ToString());
+            Rpt_reportelement bdzdReportelement = elementList.FirstOrDefault(p => p.ELEMENTNAME.Contains("BDZD") && Futil.ConvertExt.ToStringEx(p.ELEMENTVALUE) == fieldID.ToString());
             if (bdzdReportelement == null)
             {
                 return null;
             }
-            result
-                = elementList.FirstOrDefault(p => p.STRUCTUREID == Futil.ConvertExt.ToInt(bdzdReportelement.STRUCTUREID) && p.ELEMENTNAME == elementName);
-            if (result == null)
-            {
-                return null;
-            }
-            return result;
+            return elementList.FirstOrDefault(p => p.STRUCTUREID == Futil.ConvertExt.ToInt(bdzdReportelement.STRUCTUREID) && p.ELEMENTNAME == elementName);
         }
         private List<Rpt_reportelement> FetchElements(int reportID, int structureType)
         {
-            List<Rpt_reportelement> result
-                = new List<Rpt_reportelement>();
-            string sql
-                = "select * from rpt_reportelement where STRUCTUREID in (select id from  rpt_reportstructure where REPORTID = " + reportID + " and TYPE = " + structureType + ")";
-            result = _Qy_Dbcontext.Rpt_reportelement.FetchList(sql);
-            return result;
+            string sql = "select * from rpt_reportelement where STRUCTUREID in (select id from  rpt_reportstructure where REPORTID = " + reportID + " and TYPE = " + structureType + ")";
+            return _Qy_Dbcontext.Rpt_reportelement.FetchList(sql);
         }
 
-        public Elvirix_Dbcontext _Qy_Dbcontext
-            = new Elvirix_Dbcontext("fyydbconn");
-        public OrgBIZ _OrgBIZ
-            = new OrgBIZ();
-        public AffixBIZ _AffixBIZ
-            = new AffixBIZ();
-        public SettingBIZ _SettingBIZ
-            = new SettingBIZ();
-        public int _PageSize
-           = 20;
+        public Elvirix_Dbcontext _Qy_Dbcontext = new Elvirix_Dbcontext("fyydbconn");
+        public OrgBIZ _OrgBIZ = new OrgBIZ();
+        public AffixBIZ _AffixBIZ = new AffixBIZ();
+        public SettingBIZ _SettingBIZ = new SettingBIZ();
+        public int _PageSize = 20;
     }
 }
