@@ -36,8 +36,8 @@ namespace Business
                 {
                     long expire;
                     string token = hCurrent.Request["token"];
-                    bool b = long.TryParse(hCurrent.Request["expire"], out expire) && TokenHelper.ValidateToken(requestPath, expire, token);
-                    if (!b)
+                    bool isSigned = long.TryParse(hCurrent.Request["expire"], out expire) && TokenHelper.ValidateToken(requestPath, expire, token);
+                    if (!isSigned)
                     {
                         hCurrent.Response.Redirect("~/login.html", true);
                         hCurrent.Response.End();
@@ -45,10 +45,10 @@ namespace Business
                     }
 
                     string lowerPath = requestPath.ToLower();
-                    bool result = lowerPath.EndsWith(".jpg") || lowerPath.EndsWith(".jpeg")
+                    bool isImage = lowerPath.EndsWith(".jpg") || lowerPath.EndsWith(".jpeg")
                         || lowerPath.EndsWith(".png") || lowerPath.EndsWith(".gif") || lowerPath.EndsWith(".bmp");
 
-                    if (!result)
+                    if (!isImage)
                     {
                         string filePath = hCurrent.Server.MapPath(requestPath);
                         if (!File.Exists(filePath))
@@ -94,7 +94,7 @@ namespace Business
                         //如果是上传的消息
                         if (requestPath.StartsWith("/api/upload"))
                         {
-                            FileURL fileURL = new FileURL();
+                            FileURL fileURL;
                             if (requestPath.StartsWith("/api/uploadok"))
                             {
                                 fileURL = _AffixBIZ.UploadOK(hCurrent);
@@ -134,10 +134,10 @@ namespace Business
                         string ns = hCurrent.Request.Url.Segments[hCurrent.Request.Url.Segments.Length - 2];
                         if (!string.IsNullOrEmpty(ns)) ns = ns.Replace("/", string.Empty);
                         string clsName = hCurrent.Request.Url.Segments[hCurrent.Request.Url.Segments.Length - 1];
-                        string Path = HttpContext.Current.Server.MapPath("~/plugins/" + ns + ".dll");
+                        string dllPath = HttpContext.Current.Server.MapPath("~/plugins/" + ns + ".dll");
                         string STRIN = hCurrent.Request["STRIN"];
-                        IPlugin.IExtendPlugin o1 = (IPlugin.IExtendPlugin)ReflectHelper.GetObjectFromDll(Path, ns + "." + clsName);
-                        strRet = o1.Execute(STRIN);
+                        IPlugin.IExtendPlugin plugin = (IPlugin.IExtendPlugin)ReflectHelper.GetObjectFromDll(dllPath, ns + "." + clsName);
+                        strRet = plugin.Execute(STRIN);
                     }
                     catch (Exception exErr)
                     {
