@@ -131,7 +131,7 @@ namespace Futil
         /// </summary>
         private class FileFontResolver : IFontResolver
         {
-            public const string Family = "FutilSans";
+            public const string Family = "DejaVu Sans";
             private static byte[] fontData;
 
             public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)
