@@ -31,8 +31,7 @@ namespace Business
             //如果是文件请求的模块
             if (requestPath.ToLower().StartsWith("/affix/file/"))
             {
-                var fyseCookie = hCurrent.Request.Cookies["bralevan_cookie"];
-                if (fyseCookie == null || SessionBIZ.FetchCurrUser() == null)
+                if (SessionBIZ.FetchCurrUser() == null)
                 {
                     long expire;
                     string token = hCurrent.Request["token"];
